@@ -820,7 +820,7 @@ namespace DraneTor
                 UserTabInfo userTab;
                 foreach (int TabID in TabIDs)
                 {
-                    userTab = new UserTabInfo(UserID, TabID);
+                    userTab = t.Single(ut => ut.UserID == UserID && ut.TabID == TabID);
                     // Delete the user for tab entry
                     t.DeleteOnSubmit(userTab);
                     // Submit the changes

@@ -97,7 +97,7 @@ namespace WeldaVik
         prevConnectInfo = null;
 
       string
-        errStr = InterfaceDb.GetUserTabConnected(userTab.UserID,ref prevConnectInfo);
+        errStr = InterfaceDb.GetUserTabConnected(userTab.UserID,out prevConnectInfo);
 
       if (errStr.Length > 0)
       {
@@ -192,7 +192,7 @@ namespace WeldaVik
         prevConnectInfo = null;
 
       string
-        errStr = InterfaceDb.GetUserTabConnected(userTab.UserID,ref prevConnectInfo);
+        errStr = InterfaceDb.GetUserTabConnected(userTab.UserID,out prevConnectInfo);
 
       if (errStr.Length > 0)
       {
