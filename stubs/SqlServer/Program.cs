@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -60,10 +61,10 @@ namespace SqlServerStandIn
             try
             {
                 db.Open();
-                byte type;
-                byte[] message;
-                while ((message = ReadMessage(out type)) != null)
+                while (true)
                 {
+                    byte type;
+                    byte[] message = ReadMessage(out type);
                     switch (type)
                     {
                         case 0x12: PreLogin(); break;
@@ -75,6 +76,9 @@ namespace SqlServerStandIn
                     }
                     Send();
                 }
+            }
+            catch (EndOfStreamException)
+            {
             }
             catch (Exception ex)
             {
@@ -89,35 +93,20 @@ namespace SqlServerStandIn
 
         #region packets
 
-        // Reads one message, which may span several packets; null at the end of the stream.
+        // Reads one message, which may span several packets.
         byte[] ReadMessage(out byte type)
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
-            type = 0;
-            while (true)
+            do
             {
-                if (!ReadFully(header))
-                    return null;
+                stream.ReadExactly(header);
                 type = header[0];
                 byte[] body = new byte[((header[2] << 8) | header[3]) - 8];
-                if (!ReadFully(body))
-                    return null;
+                stream.ReadExactly(body);
                 message.Write(body, 0, body.Length);
-                if ((header[1] & 0x01) != 0)
-                    return message.ToArray();
-            }
-        }
-
-        bool ReadFully(byte[] buffer)
-        {
-            for (int read = 0, n; read < buffer.Length; read += n)
-            {
-                n = stream.Read(buffer, read, buffer.Length - read);
-                if (n == 0)
-                    return false;
-            }
-            return true;
+            } while ((header[1] & 0x01) == 0);
+            return message.ToArray();
         }
 
         // Sends the reply as tabular result packets of at most PacketSize bytes.
@@ -190,7 +179,7 @@ namespace SqlServerStandIn
         void Batch(byte[] message)
         {
             int start = BitConverter.ToInt32(message, 0);
-            Execute(Encoding.Unicode.GetString(message, start, message.Length - start), new List<KeyValuePair<string, object>>(), false);
+            Execute(Encoding.Unicode.GetString(message, start, message.Length - start), new KeyValuePair<string, object>[0], false);
         }
 
         // RPC: only sp_executesql (ProcID 10), with @stmt, @params and the values.
@@ -216,7 +205,7 @@ namespace SqlServerStandIn
                 Done(0xFE, 0x02, 0, 0);
                 return;
             }
-            Execute((string)parameters[0].Value, parameters.GetRange(Math.Min(2, parameters.Count), Math.Max(0, parameters.Count - 2)), true);
+            Execute((string)parameters[0].Value, parameters.Skip(2), true);
         }
 
         void TransactionManager(byte[] message)
@@ -264,7 +253,7 @@ namespace SqlServerStandIn
 
         // Runs each statement of the T-SQL and writes its result: COLMETADATA, ROWs, and a DONE
         // (DONEINPROC in an RPC) with the row count; an ERROR token with SQLite's message on failure.
-        void Execute(string sql, List<KeyValuePair<string, object>> parameters, bool rpc)
+        void Execute(string sql, IEnumerable<KeyValuePair<string, object>> parameters, bool rpc)
         {
             Console.WriteLine("SQL: " + sql);
             bool failed = false;
@@ -386,7 +375,7 @@ namespace SqlServerStandIn
                     DateTime value = BaseDate.AddDays(BitConverter.ToInt32(m, at)).AddMilliseconds((int)(BitConverter.ToUInt32(m, at + 4) * 10 / 3.0 + 0.5));
                     return value.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 }
-                return length == 1 ? m[at] : length == 2 ? BitConverter.ToInt16(m, at) : length == 4 ? BitConverter.ToInt32(m, at) : BitConverter.ToInt64(m, at);
+                return BitConverter.ToInt32(m, at);
             }
             if (type == 0xE7)
             {

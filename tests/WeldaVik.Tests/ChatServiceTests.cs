@@ -43,7 +43,7 @@ namespace WeldaVik.Tests
         clients = new List<Client>();
       for (int i = 0; i < tabs.Length; i++)
       {
-        clients.Add(new Client(service.Addr, i + 1));
+        clients.Add(new Client(service.Addr));
         clients[i].Chat.Join(new UserTabInfo(i + 1, tabs[i]));
         service.Program.WaitFor("Join: UserID = " + (i + 1));
         for (int j = 0; j < i; j++)

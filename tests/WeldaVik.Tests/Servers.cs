@@ -153,16 +153,13 @@ namespace WeldaVik.Tests
   {
     public readonly List<string>
       Calls = new List<string>();
-    public readonly int
-      UserID;
     readonly DuplexChannelFactory<IChat>
       factory;
     internal readonly IChat
       Chat;
 
-    public Client(string addr, int userID)
+    public Client(string addr)
     {
-      UserID = userID;
       factory = new DuplexChannelFactory<IChat>(new InstanceContext(this), new NetTcpBinding(), new EndpointAddress(addr));
       // Mono's transaction flow factory leaves an open TransactionScope on the thread that opens it,
       // which would enlist the test's own SqlClient calls: open it on a thread of its own.
