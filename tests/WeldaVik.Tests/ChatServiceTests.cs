@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Linq;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DraneTor;
 using Xunit;
 
@@ -92,6 +93,7 @@ namespace WeldaVik.Tests
     {
       List<Client>
         clients = Join(1, 1, 1, 2);
+      clients[1].Chat.Say(new UserConversationInfo(1, 1, 0, DateTime.Now, "not from one"));
       clients[0].Chat.Say(new UserConversationInfo(1, 1, 0, DateTime.Now, "hello all"));
       clients[0].Chat.Say(new UserConversationInfo(1, 1, 3, DateTime.Now, "hi three"));
       clients[2].Expect("Receive 1 hello all", "Receive 1 hi three");
@@ -109,8 +111,29 @@ namespace WeldaVik.Tests
     {
       List<Client>
         clients = Join(1, 1);
+      bool
+        connected;
+      clients[0].Chat.Leave(new UserTabInfo(2, 1));
+      Thread.Sleep(1000);
+      Assert.Equal("", db.IsUserTabConnected(2, 1, out connected));
+      Assert.True(connected);
       clients[1].Chat.Leave(new UserTabInfo(2, 1));
       clients[0].Expect("UserEnter 2 1", "UserLeave 2 1");
+      Assert.Equal("", db.IsUserTabConnected(2, 1, out connected));
+      Assert.False(connected);
+      clients.ForEach(c => c.Dispose());
+    }
+
+    [Fact]
+    public void AUserWhoseClientIsGoneLeavesAndTheOthersStillGetTheMessage()
+    {
+      List<Client>
+        clients = Join(1, 1, 1);
+      clients[1].Dispose();
+      Thread.Sleep(1000);
+      clients[0].Chat.Say(new UserConversationInfo(1, 1, 0, DateTime.Now, "hello all"));
+      clients[2].Expect("UserLeave 2 1", "Receive 1 hello all");
+      clients[0].Expect("UserEnter 2 1", "UserEnter 3 1", "UserLeave 2 1");
       bool
         connected;
       Assert.Equal("", db.IsUserTabConnected(2, 1, out connected));

@@ -72,6 +72,11 @@ namespace WeldaVik.Tests
       Assert.Equal("", db.ChangeUser(annie, out changed));
       Assert.Equal("", Fresh().GetUser(1, out found));
       Assert.Equal("annie", found.NickName);
+      Assert.Equal("", db.GetUser(2, out bob));
+      bob.Location = "Bergen";
+      Assert.Equal("", db.ChangeUser(bob, out changed));
+      Assert.Equal("", Fresh().GetUser(2, out found));
+      Assert.Equal("Bergen", found.Location);
 
       List<UserInfo>
         all, notDeleted;
@@ -83,7 +88,7 @@ namespace WeldaVik.Tests
       Assert.Equal("", db.RemoveUser(2));
       Assert.Equal("", db.RemoveUser("Smith", "Anna"));
       Assert.Equal("Nothing found", Fresh().GetAllUsers(out all));
-      Assert.Equal("Added Added Modified Removed Removed", string.Join(" ", changes));
+      Assert.Equal("Added Added Modified Modified Removed Removed", string.Join(" ", changes));
     }
 
     [Fact]
@@ -102,18 +107,23 @@ namespace WeldaVik.Tests
       Assert.Equal("", db.ChangeTab(new TabInfo(1, "Hall", false), out changed));
       Assert.Equal("", Fresh().GetTab(1, out found));
       Assert.Equal("Hall", found.TabName);
+      Assert.Equal("", db.GetTab(2, out games));
+      games.TabName = "Board games";
+      Assert.Equal("", db.ChangeTab(games, out changed));
+      Assert.Equal("", Fresh().GetTab(2, out found));
+      Assert.Equal("Board games", found.TabName);
 
       List<TabInfo>
         all, notDeleted;
       Assert.Equal("", Fresh().GetAllTabs(out all));
-      Assert.Equal(new[] { "Hall", "Games" }, all.Select(t => t.TabName));
+      Assert.Equal(new[] { "Hall", "Board games" }, all.Select(t => t.TabName));
       Assert.Equal("", Fresh().GetTabsNotDeleted(out notDeleted));
       Assert.Equal(new[] { "Hall" }, notDeleted.Select(t => t.TabName));
 
       Assert.Equal("", db.RemoveTab(2));
       Assert.Equal("", db.RemoveTab("Hall"));
       Assert.Equal("Nothing found", Fresh().GetAllTabs(out all));
-      Assert.Equal("Added Added Modified Removed Removed", string.Join(" ", changes));
+      Assert.Equal("Added Added Modified Modified Removed Removed", string.Join(" ", changes));
     }
 
     [Fact]

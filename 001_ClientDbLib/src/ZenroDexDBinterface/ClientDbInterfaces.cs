@@ -244,7 +244,7 @@ namespace DraneTor
                 UserInfo = user;
 
                 // If there is a change
-                if (temp != user)
+                if (temp != user || db.GetChangeSet().Updates.Contains(user))
                 {
                     // Assign to the stored user the new user properties
                     result.First<DraneTor.UserInfo>().Assign(user);
@@ -541,7 +541,7 @@ namespace DraneTor
                 TabInfo = tab;
 
                 // If there is a change
-                if (temp != tab)
+                if (temp != tab || db.GetChangeSet().Updates.Contains(tab))
                 {
                     // Assign to the stored tab the new tab properties
                     result.First<DraneTor.TabInfo>().Assign(tab);

@@ -34,6 +34,7 @@ namespace WeldaVik
     private System.IO.StreamWriter logWriter;
 
     private IChatCallback callback = null;
+    private UserTabInfo joinedUserTab = null;
     private ClientDbInterfaces InterfaceDb = new ClientDbInterfaces();
 
     static private Object syncObj = new Object();
@@ -77,14 +78,17 @@ namespace WeldaVik
 
     private ChatEventHandler getPersonHandler(int user)
     {
-      foreach (int key in chatters.Keys)
+      lock (syncObj)
       {
-        if (key == user)
+        foreach (int key in chatters.Keys)
         {
-          ChatEventHandler
-            temp = null;
-          chatters.TryGetValue(key,out temp);
-          return temp;
+          if (key == user)
+          {
+            ChatEventHandler
+              temp = null;
+            chatters.TryGetValue(key,out temp);
+            return temp;
+          }
         }
       }
       // person not found
@@ -174,6 +178,7 @@ namespace WeldaVik
         WriteLog(msgt);
 
         callback = OperationContext.Current.GetCallbackChannel<IChatCallback>();
+        joinedUserTab = userTab;
 
         ChatEventArgs
           connArgs = new ChatEventArgs();
@@ -269,6 +274,7 @@ namespace WeldaVik
         WriteLog(msgt);
 
         callback = OperationContext.Current.GetCallbackChannel<IChatCallback>();
+        joinedUserTab = newUserTab;
 
         ChatEventArgs
           connArgs = new ChatEventArgs();
@@ -281,7 +287,7 @@ namespace WeldaVik
 
     public void Say(UserConversationInfo msg)
     {
-      if (msg == null) return;
+      if (msg == null || joinedUserTab == null || msg.UserID != joinedUserTab.UserID) return;
 
       // Got a message - prepare and send to the right matching delegate
       ChatEventArgs
@@ -333,7 +339,7 @@ namespace WeldaVik
 
     public void Leave(UserTabInfo userTab)
     {
-      if (userTab == null)
+      if (userTab == null || joinedUserTab == null || userTab.UserID != joinedUserTab.UserID)
         return;
 
       try
@@ -410,7 +416,7 @@ namespace WeldaVik
       }
       catch
       {
-        Leave(e.userTab);
+        Leave(joinedUserTab);
       }
     }
 
@@ -420,7 +426,11 @@ namespace WeldaVik
       if (chatters.Count > 0)
       {
         IEnumerator
-          ie = chatters.GetEnumerator();
+          ie;
+        lock (syncObj)
+        {
+          ie = new Dictionary<int,ChatEventHandler>(chatters).GetEnumerator();
+        }
 
         while (ie.MoveNext())
         {
@@ -477,7 +487,10 @@ namespace WeldaVik
       int
         tab = -1;
 
-      userTabConnected.TryGetValue(userID,out tab);
+      lock (syncObj)
+      {
+        userTabConnected.TryGetValue(userID,out tab);
+      }
 
       return tab;
     }

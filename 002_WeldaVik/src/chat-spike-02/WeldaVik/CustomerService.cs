@@ -20,12 +20,13 @@ namespace WeldaVik
       try
       {
         SqlCommand
-          myCommand = new SqlCommand(connString);
+          myCommand = new SqlConnection(connString).CreateCommand();
 
         myCommand.Connection.Open();
 
         // link the database with SQL code
         myCommand.CommandText = "SELECT UserID, TabID, sent, text FROM dbo.UserConversation";
+        myCommand.Connection.Close();
 
         return string.Empty;
       }
