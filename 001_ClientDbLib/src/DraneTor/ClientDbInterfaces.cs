@@ -282,9 +282,7 @@ namespace DraneTor
                 }
 
                 // Get the first user in the results
-                DraneTor.UserInfo temp = result.First<DraneTor.UserInfo>();
-
-                User = temp;
+                User = result.First<DraneTor.UserInfo>();
 
                 // Return an empty string to show no errors
                 return String.Empty;
@@ -712,8 +710,7 @@ namespace DraneTor
                 }
 
                 // Get the first result and put in the return param
-                DraneTor.TabInfo temp = result.First<DraneTor.TabInfo>();
-                Tab = temp;
+                Tab = result.First<DraneTor.TabInfo>();
                 // return an empty string to signify success
                 return string.Empty;
             }
@@ -846,9 +843,6 @@ namespace DraneTor
         {
             try
             {
-                // Get the whole table as an object
-                Table<UserTabConnectInfo> t = db.GetTable<UserTabConnectInfo>();
-
                 DateTime now = db.ExecuteQuery<DateTime>("select getdate()").Single<DateTime>();
 
                 //insert a new row into the database
@@ -869,9 +863,6 @@ namespace DraneTor
         {
             try
             {
-                // Get the whole table as an object
-                Table<UserTabConnectInfo> t = db.GetTable<UserTabConnectInfo>();
-
                 //insert a new row into the database
                 string insert = "insert into UserTabConnect(UserID, TabID, started, terminated) values({0}, {1}, {2}, {3})";
                 db.ExecuteCommand(insert, UserID, TabID, now, new DateTime(1800, 1, 1));
