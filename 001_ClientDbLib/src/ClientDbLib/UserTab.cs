@@ -23,16 +23,16 @@ namespace DraneTor
             this.Deleted = false;
         }
 
-        public void Assign(TabInfo ui)
+        public void Assign(TabInfo ti)
         {
-            this.TabID   = ui.TabID;
-            this.TabName = ui.TabName;
-            this.Deleted = ui.Deleted;
+            this.TabID   = ti.TabID;
+            this.TabName = ti.TabName;
+            this.Deleted = ti.Deleted;
         }
 
-        public bool IsEqual(TabInfo ui)
+        public bool IsEqual(TabInfo ti)
         {
-            if (this.TabName == ui.TabName)
+            if (this.TabName == ti.TabName)
                 return true;
 
             return false;
